@@ -38,7 +38,7 @@ namespace DalbeTia.Licensing
         const string ServerRegistryKeyLight = @"System\CurrentControlSet\Services";
         const string ServerRegistryKey = @"System\CurrentControlSet\Services\vlm";
         const string mKey = "<REGISTRY_RC4_KEY>";// Used for obscured keys in the registry
-        const int MAX_DEMO_DAYS = 90;
+        internal const int MAX_DEMO_DAYS = 90;
         const string DEMO_REGISTRY_KEY = "Control";
         const string DEACTIVATED_LICENSE_REGISTRY_KEY = "Security";
         const string SERVER_ID_REGISTRY_KEY = "Application";
@@ -869,6 +869,10 @@ namespace DalbeTia.Licensing
                             {
                                 shouldCache = false;
                             }
+                        }
+                        if (!shouldCache)
+                        {
+                            newLicense = null;
                         }
                     }
                     else
