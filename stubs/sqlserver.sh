@@ -5,7 +5,7 @@
 set -euo pipefail
 root="$(cd "$(dirname "$0")/.." && pwd)"
 port="${SQLSERVER_PORT:-14330}"
-dotnet build -nologo -v q "$root/stubs/SqlServer" -o "$root/stubs/SqlServer/bin/stand-in" >/dev/null
+dotnet build -nologo -v q "$root/stubs/SqlServer" -o "$root/stubs/SqlServer/bin/stand-in"
 
 export MONO_REGISTRY_PATH="$(mktemp -d)"
 client="$MONO_REGISTRY_PATH/LocalMachine/software/torvodor electronics/velocity/client"
