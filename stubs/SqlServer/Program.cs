@@ -381,7 +381,7 @@ namespace SqlServerStub
         private static void WriteToken(BinaryWriter writer, byte type, Action<BinaryWriter> write)
         {
             MemoryStream body = new MemoryStream();
-            write(new BinaryWriter(body, Encoding.Unicode));
+            write(new BinaryWriter(body));
             writer.Write(type);
             writer.Write((ushort)body.Length);
             writer.Write(body.ToArray());
