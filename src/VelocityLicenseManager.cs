@@ -22,8 +22,8 @@ namespace DalbeTia.Licensing
         private bool _psgLicense;
         private List<License> _licenses;
         private RSANet _rsa;
-        private object _dbConnectionValid;
-        private object _licensesLoaded;
+        private bool _dbConnectionValid;
+        private bool _licensesLoaded;
         private bool _isServerMachine;
         private Dictionary<int, string> _resourceStrings;
         private String _warningMessage;
@@ -469,7 +469,7 @@ namespace DalbeTia.Licensing
         {
             logger.Info("Licenses already loaded into cache = " + _licensesLoaded + ", expireCache = " + expireCache);
             //Get the locally stored licenses store in the _licenses list unless it has not yet been loaded or we are force it to refresh
-            if (Conversions.ToBoolean(Operators.OrObject(Operators.CompareObjectEqual(_licensesLoaded, false, false), expireCache)))
+            if (!_licensesLoaded || expireCache)
             {
                 LoadAllLicenses();
             }
