@@ -94,8 +94,6 @@ namespace DalbeTia.Licensing
         private void LoadResourceStrings()
         {
             string strsql = string.Empty;
-            string langID = string.Empty;
-            DataSet DATA = new DataSet();
 
             if (_resourceStrings == null)
             {
@@ -162,7 +160,6 @@ namespace DalbeTia.Licensing
         private void CheckInstallType()
         {
             string strsql = string.Empty;
-            DataSet DATA = new DataSet();
             string serverName = string.Empty;
             strsql = "SELECT Server_Name FROM Servers (NOLOCK) WHERE Site_ID=(Select SiteID FROM Workstations WHERE WorkstationName=@WorkstationName)";
             RetryOpenDatabaseConnection();
@@ -749,12 +746,10 @@ namespace DalbeTia.Licensing
             try
             {
 
-                String Data = string.Empty;
                 RegistryKey softwareKey = Registry.LocalMachine.OpenSubKey(SubKey, false);
                 if (softwareKey!=null)
                 {
-                    Data = Conversions.ToString(softwareKey.GetValue(KeyName,string.Empty));
-                    RetVal = Data;
+                    RetVal = Conversions.ToString(softwareKey.GetValue(KeyName,string.Empty));
                 }
         }
             catch (Exception ex)
