@@ -458,7 +458,7 @@ namespace DalbeTia.Licensing
                 logger.Error("Exception at VelocityLicenseManager.RegisterLicense [2]\r\n" + ex.ToString());
             }
 
-            logger.Info("Register License returned status = " + Conversions.ToString((int)retStatus));
+            logger.Info("Register License returned status = " + ((int)retStatus).ToString());
             return retStatus;
         }
 
@@ -931,7 +931,7 @@ namespace DalbeTia.Licensing
 
                 if (!retVal)
                 {
-                    logger.Info("LoadAllLicenses - Execute failed.  Attempting to re-establish connection.  Attempt: " + Conversions.ToString(iter));
+                    logger.Info("LoadAllLicenses - Execute failed.  Attempting to re-establish connection.  Attempt: " + iter.ToString());
                     iter = iter + 1;
                     System.Threading.Thread.Sleep(100);
                     _objConnection.Close();
